@@ -118,7 +118,7 @@ namespace UnityEngine
         // active object, then LateUpdate, then the destroys deferred during the frame.
         public static void RunFrame()
         {
-            Behaviour[] Running() => GameObject.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<Behaviour>().ToArray();
+            Behaviour[] Running() => Object.FindObjectsOfType<Behaviour>();
             foreach (var behaviour in Running()) { behaviour.Wake(); if (behaviour.enabled && !behaviour.started) { behaviour.started = true; behaviour.Call("Start"); } }
             foreach (var behaviour in Running()) if (behaviour.enabled && behaviour.started) behaviour.Call("LateUpdate");
             Object.RunDestroys();

@@ -304,7 +304,8 @@ namespace VelriRel
                     foreach (var material in renderer.sharedMaterials)
                         if (material != null && material.name.StartsWith("Headman Hair", StringComparison.OrdinalIgnoreCase)) hide = true;
                 if (!hide) continue;
-                originalVisibility[renderer] = renderer.enabled;
+                // A fitted mouth's source was already saved, and disabled, above; its first state is kept.
+                if (!originalVisibility.ContainsKey(renderer)) originalVisibility[renderer] = renderer.enabled;
                 renderer.enabled = false;
             }
             plugin.Report("Applied 3D photo head to " + count + " Headman renderers, including animation variants.");

@@ -209,7 +209,9 @@ namespace VelriRel.Tests
         public void UnloadRestoresHeadsAndDestroysWhatThePluginMade()
         {
             var head = Head();
-            Pack(Portrait(Fit()));
+            // Head Mouth is both the fit's source and a hidden renderer: its shown state is saved once.
+            var settings = Portrait(Fit()); settings.hiddenRenderers = new[] { "Head Antenna", "Head Mouth" };
+            Pack(settings);
             var loader = Load();
             var copy = Material(head, "Head Face");
             var photo = copy.GetTexture("_AlbedoTexture");

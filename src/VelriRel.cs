@@ -134,10 +134,10 @@ namespace VelriRel
                         if (fit == null || string.IsNullOrWhiteSpace(fit.mesh) || string.IsNullOrWhiteSpace(fit.anchorMesh) || fit.localPosition == null || fit.localPosition.Length != 3 || fit.localScale == null || fit.localScale.Length != 3 || fit.localRotation == null || fit.localRotation.Length != 4) throw new Exception("Malformed mouth fit.");
                         foreach (var value in fit.localPosition) if (float.IsNaN(value) || float.IsInfinity(value)) throw new Exception("Non-finite mouth fit.");
                         foreach (var value in fit.localScale) if (float.IsNaN(value) || float.IsInfinity(value) || value <= 0f) throw new Exception("Invalid mouth scale.");
-                        var rotation = 0f; foreach (var value in fit.localRotation) { if (float.IsNaN(value) || float.IsInfinity(value)) throw new Exception("Invalid mouth rotation."); rotation += value * value; }
+                        var squaredLength = 0f; foreach (var value in fit.localRotation) { if (float.IsNaN(value) || float.IsInfinity(value)) throw new Exception("Invalid mouth rotation."); squaredLength += value * value; }
                         // A quaternion's squared length must be within 0.01 of 1. For example, (0,
                         // 0, 0.7071, 0.7071) gives about 1.0.
-                        if (Math.Abs(rotation - 1f) > 0.01) throw new Exception("Mouth rotation must be normalized.");
+                        if (Math.Abs(squaredLength - 1f) > 0.01) throw new Exception("Mouth rotation must be normalized.");
                         VisualFits.Add(fit.mesh, fit);
                     }
                 var target = AccessTools.TypeByName("EnemyHeadController");

@@ -104,27 +104,27 @@ namespace VelriRel
                 foreach (var mesh in settings.meshes)
                 {
                     if (mesh == null || string.IsNullOrWhiteSpace(mesh.mesh)) throw new Exception("Missing target mesh name.");
-                    var texture = SafePath(folder, mesh.texture);
+                    var texturePath = SafePath(folder, mesh.texture);
                     // Targets that name the same file, compared by full path and ignoring case,
                     // share one Texture2D. That sharing is why the cleanup code destroys through a
                     // HashSet.
-                    if (!loaded.TryGetValue(texture, out var result))
+                    if (!loaded.TryGetValue(texturePath, out var texture))
                     {
                         // LoadImage resizes this 2x2 placeholder to the decoded image size.
-                        result = new Texture2D(2, 2, TextureFormat.RGBA32, true, false);
+                        texture = new Texture2D(2, 2, TextureFormat.RGBA32, true, false);
                         // The texture is registered before decoding, so a decode failure still
                         // leaves it in Textures for the catch block to destroy. A duplicate target
                         // name throws here, and that cleanup runs too.
-                        Textures.Add(mesh.mesh, result);
-                        if (!ImageConversion.LoadImage(result, File.ReadAllBytes(texture))) throw new Exception("Cannot decode " + texture);
-                        result.name = "Forge photo: " + Path.GetFileName(texture);
-                        result.wrapMode = settings.format == 3 ? TextureWrapMode.Clamp : TextureWrapMode.Repeat;
+                        Textures.Add(mesh.mesh, texture);
+                        if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(texturePath))) throw new Exception("Cannot decode " + texturePath);
+                        texture.name = "Forge photo: " + Path.GetFileName(texturePath);
+                        texture.wrapMode = settings.format == 3 ? TextureWrapMode.Clamp : TextureWrapMode.Repeat;
                         // Mipmaps are rebuilt and the pixel copy is released, so the texture is
                         // not readable afterwards.
-                        result.filterMode = FilterMode.Trilinear; result.anisoLevel = 4; result.Apply(true, true);
-                        loaded.Add(texture, result);
+                        texture.filterMode = FilterMode.Trilinear; texture.anisoLevel = 4; texture.Apply(true, true);
+                        loaded.Add(texturePath, texture);
                     }
-                    else Textures.Add(mesh.mesh, result);
+                    else Textures.Add(mesh.mesh, texture);
                     // In format 3, every target must supply a geometry file.
                     if (settings.format == 3) Meshes.Add(mesh.mesh, LoadGeometry(SafePath(folder, mesh.geometry)));
                 }

@@ -220,10 +220,10 @@ namespace VelriRel
             var plugin = PhotoHeadPlugin.Instance;
             if (plugin == null) return;
             var filters = GetComponentsInChildren<MeshFilter>(true);
-            var namedBodyNodes = new Dictionary<string, Transform>();
+            var anchors = new Dictionary<string, Transform>();
             // The first filter found for each mesh name becomes that name's anchor. The map is
             // built before any mesh swap, so it holds the original mesh names.
-            foreach (var filter in filters) if (filter.sharedMesh != null && !namedBodyNodes.ContainsKey(filter.sharedMesh.name)) namedBodyNodes.Add(filter.sharedMesh.name, filter.transform);
+            foreach (var filter in filters) if (filter.sharedMesh != null && !anchors.ContainsKey(filter.sharedMesh.name)) anchors.Add(filter.sharedMesh.name, filter.transform);
             var count = 0;
             foreach (var filter in filters)
             {
@@ -275,7 +275,7 @@ namespace VelriRel
             {
                 if (filter.sharedMesh == null || !plugin.VisualFits.TryGetValue(filter.sharedMesh.name, out var fit)) continue;
                 var source = filter.GetComponent<MeshRenderer>(); Transform anchor;
-                if (source == null || !namedBodyNodes.TryGetValue(fit.anchorMesh, out anchor)) throw new Exception("Missing mouth anchor: " + fit.anchorMesh);
+                if (source == null || !anchors.TryGetValue(fit.anchorMesh, out anchor)) throw new Exception("Missing mouth anchor: " + fit.anchorMesh);
                 var fittedObject = new GameObject("Forge fitted " + fit.mesh); fittedMouths.Add(fittedObject);
                 fittedObject.layer = source.gameObject.layer;
                 fittedObject.transform.SetParent(anchor, false);
